@@ -13,7 +13,7 @@ namespace VCChatOverlay
         [DllImport("user32.dll")] static extern bool UnregisterHotKey(IntPtr h, int id);
         readonly List<int> ids = new List<int>();
 
-        public HotkeyWindow() { CreateHandle(new CreateParams()); }
+        public HotkeyWindow() { CreateHandle(new CreateParams { Caption = "" }); }
 
         public void Clear() { foreach (var i in ids) UnregisterHotKey(Handle, i); ids.Clear(); }
 

@@ -28,7 +28,7 @@ namespace VCChatOverlay
         public static string Base = "https://overlay.example";
 
         private readonly Settings cfg;
-        private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+        internal static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
         private static readonly JavaScriptSerializer Js = new JavaScriptSerializer { MaxJsonLength = 8 << 20 };
         private CancellationTokenSource cts, linkCts;
         private bool running;

@@ -30,7 +30,7 @@ namespace VCChatOverlay
             Init();
         }
 
-        int Scale(int v) => (int)(v * DeviceDpi / 96f);
+        int Scale(int v) { using (var g = CreateGraphics()) return (int)(v * g.DpiX / 96f); }
 
         async void Init()
         {
