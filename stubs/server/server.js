@@ -29,7 +29,9 @@ function api(req, res, u, b) {
   if (post && p === '/api/link') {
     if (!b.p || !b.s) return send(res, 400, {});
     links.set(b.p, { s: b.s });
-    return send(res, 200, { url: own(req) + '/link/' + encodeURIComponent(b.p) });
+    const url = own(req) + '/link/' + encodeURIComponent(b.p);
+    console.log('승인 화면: ' + url);      // 브라우저를 못 여는 곳에서는 이 주소를 직접 연다
+    return send(res, 200, { url });
   }
   if (req.method === 'GET' && (m = p.match(/^\/link\/([^/]+)$/))) {   // 사용자가 브라우저로 여는 승인 화면
     const l = links.get(decodeURIComponent(m[1]));
