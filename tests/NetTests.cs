@@ -91,5 +91,17 @@ namespace VCChatOverlay.Tests
             s.Post("/chat", new { nick = "철수", text = "돌아왔다" });
             H.Until(() => { lock (got) return got.Exists(m => m.Text == "돌아왔다"); }, 10, "채팅");
         }
+    
+        [Fact]
+        public async Task UpdateIsOfferedOnlyWhenNewer()
+        {
+            Directory.CreateDirectory(Path.Combine(s.Root, "app"));
+            var feed = Path.Combine(s.Root, "app", "vc-chat-overlay.json");
+            File.WriteAllText(feed, "{\"ver\":\"0.9.0\",\"notes\":[],\"url\":\"/app/setup.exe\"}");
+            Assert.Null(await Net.CheckUpdate());
+            File.WriteAllText(feed, "{\"ver\":\"1.2.0\",\"notes\":[\"고쳤어요\"],\"url\":\"/app/setup.exe\"}");
+            var u = await Net.CheckUpdate();
+            Assert.Equal(("1.2.0", "고쳤어요", "/app/setup.exe"), (u.Ver, u.Notes[0], u.Url));
+        }
     }
 }
