@@ -35,6 +35,7 @@ namespace VCChatOverlay
             ShowInTaskbar = false;
             TopMost = true;
             StartPosition = FormStartPosition.Manual;
+            BackColor = Color.Black;
             tick.Tick += (_, __) => { if (Faded() != gone) Render(); };   // 자동 숨김 — 마지막 채팅 뒤 정한 초가 지나면 사라진다
             tick.Start();
             Relayout();
@@ -121,14 +122,17 @@ namespace VCChatOverlay
         {
             if (Width <= 0 || Height <= 0) return;
             gone = Faded();
-            using (var bmp = new Bitmap(Width, Height, PixelFormat.Format32bppArgb))
-            {
-                using (var g = Graphics.FromImage(bmp)) using (var f = new Font("Malgun Gothic", Px[cfg.Font - 1], GraphicsUnit.Pixel)) Draw(g, f);
-                if (!Unlocked && cfg.Fade != "none") Fade(bmp);
-                if (SnapPath != null) bmp.Save(SnapPath, ImageFormat.Png);
-                if (IsHandleCreated) Blit(bmp);
-            }
+            var bmp = new Bitmap(Width, Height, PixelFormat.Format32bppArgb);
+            using (var g = Graphics.FromImage(bmp)) using (var f = new Font("Malgun Gothic", Px[cfg.Font - 1], GraphicsUnit.Pixel)) Draw(g, f);
+            if (!Unlocked && cfg.Fade != "none") Fade(bmp);
+            if (SnapPath != null) bmp.Save(SnapPath, ImageFormat.Png);
+            if (IsHandleCreated) { Blit(bmp); Invalidate(); }
+            last?.Dispose(); last = bmp;
         }
+
+        // layered window를 못 쓰는 곳(Mono)에서는 마지막 그림을 보통 창에 그린다 — Windows에서는 불리지 않는다
+        Bitmap last;
+        protected override void OnPaint(PaintEventArgs e) { if (last != null) e.Graphics.DrawImage(last, 0, 0); }
 
         void Draw(Graphics g, Font f)
         {
