@@ -11,7 +11,7 @@ using System.Windows.Forms;
 
 namespace Microsoft.Web.WebView2.Core
 {
-    public enum CoreWebView2HostResourceAccessKind { Deny, Allow, DenyCors }
+    public enum CoreWebView2HostResourceAccessKind { Allow = 1 }
 
     public class CoreWebView2Environment
     {
@@ -27,7 +27,7 @@ namespace Microsoft.Web.WebView2.Core
     }
 
     public class CoreWebView2WebMessageReceivedEventArgs : EventArgs { public string WebMessageAsJson { get; internal set; } }
-    public class CoreWebView2NavigationCompletedEventArgs : EventArgs { public bool IsSuccess { get; internal set; } }
+    public class CoreWebView2NavigationCompletedEventArgs : EventArgs { }
     public class CoreWebView2NewWindowRequestedEventArgs : EventArgs { public string Uri { get; internal set; } public bool Handled { get; set; } }
 
     public class CoreWebView2
@@ -70,7 +70,7 @@ namespace Microsoft.Web.WebView2.Core
             var file = ok ? Path.Combine(dir, u.AbsolutePath.TrimStart('/')) : uri;
             ok = ok && File.Exists(file);
             Console.Error.WriteLine("WebView2 대역: " + uri + " → " + file + (ok ? "" : " (없음)"));
-            owner.BeginInvoke((Action)(() => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = ok })));
+            owner.BeginInvoke((Action)(() => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs())));
         }
 
         public void PostWebMessageAsJson(string json) { lock (Out) Out.WriteLine(json); }
