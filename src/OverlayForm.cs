@@ -203,11 +203,8 @@ namespace VCChatOverlay
             return rows;
         }
 
-        static float Measure(Graphics g, Font f, string s)
-        {
-            using (var sf = new StringFormat(StringFormat.GenericTypographic) { FormatFlags = StringFormatFlags.MeasureTrailingSpaces })
-                return g.MeasureString(s, f, PointF.Empty, sf).Width;
-        }
+        static readonly StringFormat Typo = new StringFormat(StringFormat.GenericTypographic) { FormatFlags = StringFormatFlags.MeasureTrailingSpaces };
+        static float Measure(Graphics g, Font f, string s) => g.MeasureString(s, f, PointF.Empty, Typo).Width;
 
         void DrawRow(Graphics g, Font f, List<Piece> row, float x0, float y, int lh)
         {
@@ -231,9 +228,8 @@ namespace VCChatOverlay
         static void Letters(Graphics g, Font f, string s, float x, float y, int lh, Color c, bool outline)
         {
             using (var path = new GraphicsPath())
-            using (var sf = new StringFormat(StringFormat.GenericTypographic))
             {
-                path.AddString(s, f.FontFamily, (int)f.Style, f.Size, new PointF(x, y + (lh - f.Size * 1.25f) / 2), sf);
+                path.AddString(s, f.FontFamily, (int)f.Style, f.Size, new PointF(x, y + (lh - f.Size * 1.25f) / 2), Typo);
                 if (outline) using (var p = new Pen(Color.FromArgb(220, 0, 0, 0), 3) { LineJoin = LineJoin.Round }) g.DrawPath(p, path);
                 using (var b = new SolidBrush(c)) g.FillPath(b, path);
             }
