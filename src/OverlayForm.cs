@@ -88,13 +88,16 @@ namespace VCChatOverlay
             Render();
         }
 
-        void Take() { cfg.X = Left; cfg.Y = Top; cfg.W = Width; cfg.Lines = Math.Max(3, (Height - Pad * 2 + LineH / 2) / LineH); }
+        void Take()
+        {
+            var (lo, hi) = LineRange();
+            cfg.X = Left; cfg.Y = Top; cfg.W = Width; cfg.Lines = Math.Max(lo, Math.Min(hi, (Height - Pad * 2 + LineH / 2) / LineH));
+        }
 
         protected override void OnResizeEnd(EventArgs e)
         {   // 높이는 줄 단위로 맞춘다
             base.OnResizeEnd(e);
-            var (lo, hi) = LineRange();
-            Take(); cfg.Lines = Math.Max(lo, Math.Min(hi, cfg.Lines));
+            Take();
             Height = cfg.Lines * LineH + Pad * 2;
             Render();
         }
