@@ -213,14 +213,14 @@ namespace VCChatOverlay
         {
             if (row.Count == 0) return;
             if (cfg.Style == "box" && !Unlocked)
-                using (var b = new SolidBrush(Color.FromArgb(cfg.Bg * 255 / 100, 0, 0, 0))) g.FillPath(b, Round(x0 - Pad, y + 1, row.Max(p => p.X + p.W) + Pad * 2, lh - 2, 6));
+                using (var b = new SolidBrush(Color.FromArgb(cfg.Bg * 255 / 100, 0, 0, 0))) using (var r = Round(x0 - Pad, y + 1, row.Max(p => p.X + p.W) + Pad * 2, lh - 2, 6)) g.FillPath(b, r);
             foreach (var p in row)
             {
                 float x = x0 + p.X;
                 if (p.Img != null) { g.DrawImage(p.Img, x, y + 2, p.W, lh - 4); continue; }
                 if (p.Tag)
                 {
-                    using (var b = new SolidBrush(p.C)) g.FillPath(b, Round(x, y + 2, p.W, lh - 4, 5));
+                    using (var b = new SolidBrush(p.C)) using (var r = Round(x, y + 2, p.W, lh - 4, 5)) g.FillPath(b, r);
                     Letters(g, f, p.S, x + 5, y, lh, Color.FromArgb(20, 20, 20), false);
                 }
                 else Letters(g, f, p.S, x, y, lh, p.C, cfg.Style != "box");
