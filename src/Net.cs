@@ -271,11 +271,14 @@ namespace VCChatOverlay
                 Log("치지직 붙음");
                 var buf = new byte[1 << 16];
                 var sb = new StringBuilder();
+                var utf = Encoding.UTF8.GetDecoder();                   // 조각 경계에서 잘린 글자를 다음 조각과 잇는다
+                var chars = new char[Encoding.UTF8.GetMaxCharCount(buf.Length)];
                 int pingMs = 25000;
                 var nextPing = DateTime.Now.AddMilliseconds(pingMs);
 
                 while (ws.State == WebSocketState.Open && !ct.IsCancellationRequested)
                 {
+                    if (DateTime.Now >= nextPing) { await Send(ws, "2", ct); nextPing = DateTime.Now.AddMilliseconds(pingMs); }   // 채팅이 쉴 새 없이 와도
                     var recv = ws.ReceiveAsync(new ArraySegment<byte>(buf), ct);
                     while (!recv.IsCompleted)
                     {
@@ -289,7 +292,7 @@ namespace VCChatOverlay
                     }
                     var r2 = await recv;
                     if (r2.MessageType == WebSocketMessageType.Close) { Log("닫힘 " + ws.CloseStatus + " " + ws.CloseStatusDescription); break; }
-                    sb.Append(Encoding.UTF8.GetString(buf, 0, r2.Count));
+                    sb.Append(chars, 0, utf.GetChars(buf, 0, r2.Count, chars, 0));
                     if (!r2.EndOfMessage) continue;
                     var frame = sb.ToString();
                     sb.Clear();
@@ -467,8 +470,8 @@ namespace VCChatOverlay
             var dest = Path.Combine(Path.GetTempPath(), "BRAVATIA-Chat-Overlay-Setup.exe");
             var target = new Uri(url.StartsWith("http") ? url : Base + url);
             if (target.Scheme != Uri.UriSchemeHttps) throw new InvalidOperationException("download " + target.Scheme);
-            var bytes = await Http.GetByteArrayAsync(target);
-            File.WriteAllBytes(dest, bytes);
+            using (var r = await Http.GetAsync(target, HttpCompletionOption.ResponseHeadersRead))   // 20초 제한은 응답 머리까지만
+                File.WriteAllBytes(dest, await r.EnsureSuccessStatusCode().Content.ReadAsByteArrayAsync());
             return dest;
         }
     }

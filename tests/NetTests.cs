@@ -91,7 +91,22 @@ namespace VCChatOverlay.Tests
             s.Post("/chat", new { nick = "철수", text = "돌아왔다" });
             H.Until(() => { lock (got) return got.Exists(m => m.Text == "돌아왔다"); }, 10, "채팅");
         }
-    
+
+        [Fact]
+        public async Task BusyChatKeepsSendingHeartbeats()
+        {
+            using (var t = new Server("--ping 5000"))      // 5초마다 ping, 2.5초 늦으면 서버가 끊는다
+            {
+                Net.Base = t.Base;
+                await Live();
+                for (var end = DateTime.Now.AddSeconds(10); DateTime.Now < end; System.Threading.Thread.Sleep(30))
+                {
+                    t.Post("/chat", new { nick = "철수", text = "도배" });
+                    Assert.Equal("live", net.State);
+                }
+            }
+        }
+
         [Fact]
         public async Task UpdateIsOfferedOnlyWhenNewer()
         {

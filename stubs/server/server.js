@@ -1,6 +1,6 @@
 // 대역(stand-in): 프로그램의 웹 서비스(/api/...)와 방송 플랫폼의 채팅(socket.io, Engine.IO 3)을 한 포트에서 흉내 낸다.
 // 시청자 쪽은 POST /chat · /donation · /revoke · /drop 으로 움직인다.
-// node server.js --port N [--root DIR] [--channel NAME] [--cert FILE --key FILE]
+// node server.js --port N [--root DIR] [--channel NAME] [--cert FILE --key FILE] [--ping MS]
 const http = require('http'), https = require('https'), fs = require('fs'), path = require('path'), crypto = require('crypto');
 const { Server } = require('socket.io');
 
@@ -84,7 +84,8 @@ const handler = (req, res) => {
   });
 };
 const server = tls ? https.createServer(tls, handler) : http.createServer(handler);
-const io = new Server(server, { allowEIO3: true, transports: ['websocket'] });
+const ping = +arg('ping', 25000);     // 하트비트 간격 — 그 절반 안에 ping이 안 오면 끊는다
+const io = new Server(server, { allowEIO3: true, transports: ['websocket'], pingInterval: ping, pingTimeout: ping / 2 });
 io.on('connection', socket => {
   const s = sessions.get(socket.handshake.query.t);
   if (!s) return socket.disconnect(true);
