@@ -29,7 +29,7 @@ namespace VCChatOverlay
                 else if (p == "Win") mod |= 0x8;
                 else if (p.Length > 0) { if (!Enum.TryParse<Keys>(p.Length == 1 && char.IsDigit(p[0]) ? "D" + p : p, true, out key)) return false; }
             }
-            if ((int)key == 0) return false;
+            if (key == Keys.None) return false;
             if (!RegisterHotKey(Handle, id, mod, (uint)key)) return false;     // 이미 다른 프로그램이 쓰는 키
             ids.Add(id);
             return true;

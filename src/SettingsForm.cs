@@ -72,7 +72,7 @@ namespace VCChatOverlay
             Post(new Dictionary<string, object>
             {
                 ["t"] = "chat",
-                ["list"] = ((IEnumerable<ChatMsg>)Program.Overlay.Recent(10)).Select(m => new Dictionary<string, object>
+                ["list"] = Program.Overlay.Recent(10).Select(m => new Dictionary<string, object>
                 { ["k"] = m.Kind, ["n"] = m.Nick, ["c"] = m.Text, ["a"] = m.Amount }).ToArray(),
             });
         }
