@@ -33,22 +33,22 @@ namespace VCChatOverlay
 
         // 잘못된 값은 예외를 내지 않고 기본값으로 돌린다
         static int Clamp(int lo, int hi, int df, object v) { try { return Math.Max(lo, Math.Min(hi, Convert.ToInt32(v))); } catch { return df; } }
-        static bool B(object v) => v is bool b && b;
+        static bool IsTrue(object v) => v is bool b && b;
         static string Pick(string[] ok, string df, object v) { var s = Convert.ToString(v); return Array.IndexOf(ok, s) >= 0 ? s : df; }
         public static bool Test;
 
         public static string Folder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Test ? "VCChatOverlay-test" : "VCChatOverlay");
-        static string File_ => Path.Combine(Folder, "settings.json");
+        static string FilePath => Path.Combine(Folder, "settings.json");
         static readonly JavaScriptSerializer Js = new JavaScriptSerializer();
 
         public static Settings Load()
         {
-            try { if (System.IO.File.Exists(File_)) return Js.Deserialize<Settings>(System.IO.File.ReadAllText(File_, Encoding.UTF8)) ?? new Settings(); } catch { }
+            try { if (File.Exists(FilePath)) return Js.Deserialize<Settings>(File.ReadAllText(FilePath, Encoding.UTF8)) ?? new Settings(); } catch { }
             return new Settings();
         }
         public void Save()
         {
-            try { System.IO.Directory.CreateDirectory(Folder); System.IO.File.WriteAllText(File_, Js.Serialize(this), Encoding.UTF8); } catch { }
+            try { Directory.CreateDirectory(Folder); File.WriteAllText(FilePath, Js.Serialize(this), Encoding.UTF8); } catch { }
         }
 
         [ScriptIgnore]
@@ -76,13 +76,13 @@ namespace VCChatOverlay
                 case "dir": Dir = Pick(new[] { "up", "down" }, "up", v); break;
                 case "font": Font = Clamp(1, 5, 3, v); break;
                 case "lines": Lines = Clamp(3, 60, 12, v); break;
-                case "dono": Dono = B(v); break;
-                case "emo": Emo = B(v); break;
-                case "autoHide": AutoHide = B(v); break;
+                case "dono": Dono = IsTrue(v); break;
+                case "emo": Emo = IsTrue(v); break;
+                case "autoHide": AutoHide = IsTrue(v); break;
                 case "autoHideSec": AutoHideSec = Clamp(5, 600, 30, v); break;
-                case "shown": Shown = B(v); break;
-                case "closeToTray": CloseToTray = B(v); break;
-                case "startWithWindows": StartWithWindows = B(v); break;
+                case "shown": Shown = IsTrue(v); break;
+                case "closeToTray": CloseToTray = IsTrue(v); break;
+                case "startWithWindows": StartWithWindows = IsTrue(v); break;
             }
         }
     }
